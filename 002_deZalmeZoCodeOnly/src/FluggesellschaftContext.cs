@@ -4,8 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Data.Entity.ModelConfiguration.Conventions;
+using System.Xml;
 
 namespace de.ZalmeZo.CodeOnly
 {
@@ -37,6 +39,7 @@ namespace de.ZalmeZo.CodeOnly
             // Entfernen einer Standardkonvention
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
             modelBuilder.Conventions.Remove<PluralizingEntitySetNameConvention>();
+            modelBuilder.Conventions.Add(new ConcurrencyFixedConvention());
 
             // Each table takes the plain class name, e.g. Pilot maps to Pilot, matching the
             // singular names left once pluralizing is removed.
@@ -86,6 +89,11 @@ namespace de.ZalmeZo.CodeOnly
 
         public static void ExportEDMX()
         {
+            using (FluggesellschaftContext context = new FluggesellschaftContext())
+            using (XmlWriter writer = XmlWriter.Create("Fluggesellschaft.edmx"))
+            {
+                EdmxWriter.WriteEdmx(context, writer);
+            }
         }
     }
 

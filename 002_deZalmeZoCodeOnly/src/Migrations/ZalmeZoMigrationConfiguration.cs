@@ -6,8 +6,8 @@ namespace de.ZalmeZo.CodeOnly.Migrations
     {
         public ZalmeZoMigrationConfiguration()
         {
-            // Schema changes require explicit migration steps; none are applied automatically.
-            base.AutomaticMigrationsEnabled = false;
+            // The project has no code-based migration, so schema changes are applied automatically.
+            base.AutomaticMigrationsEnabled = true;
         }
 
         /// <summary>

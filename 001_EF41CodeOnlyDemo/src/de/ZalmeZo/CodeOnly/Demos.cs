@@ -8,7 +8,7 @@ using System.Linq;
 
 using ZentaVia;
 
-using de.ZalmeZo.Fluggesellschaft;
+using EFModell;
 
 namespace de.ZalmeZo.CodeOnly 
 {
