@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Common.CommandTrees;
-using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.Migrations.Sql;
 using System.Data.Entity.Migrations.Utilities;
@@ -83,8 +82,7 @@ namespace PostgresStandIn
             string with = "WITH " + string.Join(", ", ctes) + " SELECT ";
             return returned.Any()
                 ? "RETURNS TABLE(" + string.Join(", ", returned.Select(r => Sql(r.Column) + " " + PostgresProviderServices.PgType(r.Column.Property.TypeUsage.EdmType.Name)))
-                    + ") LANGUAGE sql AS $$" + with + string.Join(", ", returned.Select(r => r.Cte + "." + Sql(r.Column)))
-                    + " FROM " + string.Join(", ", returned.Select(r => r.Cte).Distinct()) + "$$"
+                    + ") LANGUAGE sql AS $$" + with + "* FROM " + string.Join(", ", returned.Select(r => r.Cte).Distinct()) + "$$"
                 : "RETURNS bigint LANGUAGE sql AS $$" + with + "least(" + string.Join(", ", ctes.Select((c, i) => "(SELECT count(*) FROM c" + i + ")")) + ")$$";
         }
 
