@@ -79,7 +79,7 @@ public class DemosTests
         Assert.EndsWith("OK" + Environment.NewLine, Output(Demos.Befuellen));
         using (var context = new FluggesellschaftContext())
         {
-            List<Flug> fluege = context.Fluege.Include(f => f.Passagiere).Include(f => f.Pilot).ToList();
+            List<Flug> fluege = context.Fluege.Include(f => f.Passagiere).ToList();
             Assert.Equal(3, fluege.Count);
             Assert.All(fluege, f => Assert.Equal(9, f.Passagiere.Count));
             Assert.Equal("Meier", context.Piloten.Single().Name);
