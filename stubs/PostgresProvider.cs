@@ -24,7 +24,6 @@ namespace PostgresStandIn
             SetProviderFactory("Npgsql", NpgsqlFactory.Instance);
             SetProviderServices("Npgsql", PostgresProviderServices.Instance);
             SetMigrationSqlGenerator("Npgsql", () => new PostgresMigrationSqlGenerator());
-            SetExecutionStrategy("Npgsql", () => new BufferingExecutionStrategy());
             AddInterceptor(new RowCountInterceptor());
         }
     }
@@ -127,16 +126,5 @@ namespace PostgresStandIn
             if (command.CommandText.StartsWith("SELECT * FROM "))
                 interceptionContext.Result = Convert.ToInt32(command.ExecuteScalar());
         }
-    }
-
-    /// <summary>
-    /// Makes EF buffer query results, so a save can run while a query is still enumerated: Npgsql
-    /// allows one open reader per connection. It retries nothing.
-    /// </summary>
-    public class BufferingExecutionStrategy : DbExecutionStrategy, IDbExecutionStrategy
-    {
-        bool IDbExecutionStrategy.RetriesOnFailure => true;
-
-        protected override bool ShouldRetryOn(Exception exception) => false;
     }
 }

@@ -23,7 +23,7 @@ namespace de.ZalmeZo.CodeOnly
 
 			Console.WriteLine(Database.DefaultConnectionFactory.GetType().FullName);
 
-            FluggesellschaftContext context = new FluggesellschaftContext();
+            using FluggesellschaftContext context = new FluggesellschaftContext();
             Console.WriteLine(context.Database.Connection.ConnectionString);
             // force: true runs the initializer even if this context type was already initialized
             // in the process.
@@ -52,12 +52,12 @@ namespace de.ZalmeZo.CodeOnly
 
 		public static void Befuellen_Fluege()
 		{
-			FluggesellschaftContext context = new FluggesellschaftContext();
+			using FluggesellschaftContext context = new FluggesellschaftContext();
 			context.Database.Log = Demos.ZalmeZoLog;
 
-			// Saving after each removal while still enumerating the set; each iteration deletes
+			// Saving after each removal while enumerating the loaded list; each iteration deletes
 			// one flight from the database.
-			foreach (Flug f in context.Fluege)
+			foreach (Flug f in context.Fluege.ToList())
 			{
 				Flug ff = f;
 				context.Fluege.Remove(ff);
@@ -117,7 +117,7 @@ namespace de.ZalmeZo.CodeOnly
 			}
 
 			
-			foreach (Flug f in context.Fluege)
+			foreach (Flug f in context.Fluege.ToList())
 			{
 				Flug ff = f;
 				ff.FreiePlaetze 
