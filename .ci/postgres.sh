@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs PostgreSQL from Debian's packages when it is missing, starts it on localhost:5432
-# and sets the password that 001_EF41CodeOnlyDemo/App.config uses.
+# and sets the password that EF41CodeOnlyDemo/App.config uses.
 set -euo pipefail
 if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   apt-get update
