@@ -34,7 +34,7 @@ namespace de.ZalmeZo.CodeOnly
 
 		public static void ZalmeZoLog(string s)
 		{
-			ConsoleColor b = Console.ForegroundColor;
+			ConsoleColor previousColor = Console.ForegroundColor;
             // Lines starting with "-" are shown green, all other log output yellow; the previous
             // colour is restored afterwards.
             if (!s.StartsWith("-"))
@@ -47,7 +47,7 @@ namespace de.ZalmeZo.CodeOnly
             }
 
             Console.Write(s);
-			Console.ForegroundColor = b;
+			Console.ForegroundColor = previousColor;
 		}
 
 		public static void Befuellen_Fluege()
@@ -59,8 +59,7 @@ namespace de.ZalmeZo.CodeOnly
 			// one flight from the database.
 			foreach (Flug f in context.Fluege.ToList())
 			{
-				Flug ff = f;
-				context.Fluege.Remove(ff);
+				context.Fluege.Remove(f);
 
 				context.SaveChanges();
 			}
@@ -88,8 +87,8 @@ namespace de.ZalmeZo.CodeOnly
 
 				context.Fluege.Add(f);
 
-				IEnumerable<DbEntityValidationResult> errors_1 = context.GetValidationErrors();
-				foreach (DbEntityValidationResult vr in errors_1)
+				IEnumerable<DbEntityValidationResult> errors = context.GetValidationErrors();
+				foreach (DbEntityValidationResult vr in errors)
 				{
 					Console.WriteLine(vr.Entry.Entity.ToString());
 					foreach (DbValidationError error in vr.ValidationErrors)
@@ -119,9 +118,7 @@ namespace de.ZalmeZo.CodeOnly
 			
 			foreach (Flug f in context.Fluege.ToList())
 			{
-				Flug ff = f;
-				ff.FreiePlaetze 
-                    = ff.FreiePlaetze.HasValue ? (short?)(ff.FreiePlaetze.Value - 1) : (short?)null;
+				f.FreiePlaetze--;
 				context.SaveChanges();
 			}
 		}
@@ -236,7 +233,6 @@ namespace de.ZalmeZo.CodeOnly
 						.OrderByDescending(f => f.Datum)
 						.Skip(10)	// z. B. danach
 						.Take(5);	// nur so viel  
-				var query3 = query2.ToList();
 
 				foreach (Flug f in query2.ToList())
 				{
