@@ -4,7 +4,6 @@ using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.ModelConfiguration.Conventions;
 using System.Linq;
-using System.Security.Cryptography;
 using EFModell;
 
 namespace de.ZalmeZo.CodeOnly.Kontext
@@ -14,8 +13,6 @@ namespace de.ZalmeZo.CodeOnly.Kontext
 
     internal class ConcurrencyFixedConvention : IConceptualModelConvention<EdmProperty>
     {
-        static Func<MetadataProperty, bool> cb;
-
         /// <summary>
         /// Works on the conceptual model, where the CLR attributes of each property are still
         /// visible.
